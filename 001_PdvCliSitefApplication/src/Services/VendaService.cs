@@ -103,10 +103,10 @@ public sealed class VendaService : IVendaService
 
         // Installments outside 1..18 are pulled into range, so 0 becomes 1 and 24 becomes 18. Only
         // Credito with more than one installment switches type: Credito with 3 is sent as
-        // CreditoParceladoLoja, while any other type with 3 keeps its type.
+        // CreditoParceladoEstabelecimento, while any other type with 3 keeps its type.
         int numeroParcelas = Math.Clamp(solicitacao.NumeroParcelas, 1, 18);
-        TipoPagamento tipoPagamento = solicitacao.TipoPagamento == TipoPagamento.Credito && numeroParcelas > 1
-            ? TipoPagamento.CreditoParceladoLoja
+        TipoPagamento tipoPagamento = solicitacao.TipoPagamento == TipoPagamento.CreditoVista && numeroParcelas > 1
+            ? TipoPagamento.CreditoParceladoEstabelecimento
             : solicitacao.TipoPagamento;
 
         _logger.LogInformation(
@@ -131,7 +131,7 @@ public sealed class VendaService : IVendaService
 
         // Installment fields go only with credit types; the count is zero-padded to two digits, so
         // 3 becomes "03".
-        if (tipoPagamento is TipoPagamento.Credito or TipoPagamento.CreditoParceladoLoja)
+        if (tipoPagamento is TipoPagamento.CreditoVista or TipoPagamento.CreditoParceladoEstabelecimento)
         {
             campos["017-000"] = "0";
             campos["018-000"] = numeroParcelas.ToString("00", CultureInfo.InvariantCulture);

@@ -11,6 +11,27 @@ using System.Text.Json.Serialization;
 namespace PdvCliSitef.Infrastructure.Configuration;
 
 /// <summary>
+/// Configuração do terminal devolvida pela API SimpleTEF, com os campos que o cache guarda.
+/// </summary>
+public record SimpleTefConfiguracaoDto
+{
+    [JsonPropertyName("serialNumber")]
+    public string SerialNumber { get; init; } = string.Empty;
+
+    [JsonPropertyName("cnpjEstabelecimento")]
+    public string CnpjEstabelecimento { get; init; } = string.Empty;
+
+    [JsonPropertyName("softDescriptor")]
+    public string SoftDescriptor { get; init; } = string.Empty;
+
+    [JsonPropertyName("mid")]
+    public string Mid { get; init; } = string.Empty;
+
+    [JsonPropertyName("terminal")]
+    public string Terminal { get; init; } = string.Empty;
+}
+
+/// <summary>
 /// DTO completo da configuração SimpleTEF retornada pela API.
 /// </summary>
 public sealed record SimpleTefAtivacaoDto : SimpleTefConfiguracaoDto

@@ -6,6 +6,7 @@
  * progress lines into MensagemOperador, and then return to Idle. Each ends by raising
  * ResultadoPronto, except that a cancelled activation raises nothing.
  */
+using System.IO;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -193,7 +194,7 @@ public partial class AtivacaoViewModel : ObservableObject
         }
 
         ResultadoPronto?.Invoke(
-            aprovada ? ToastKind.Success : ToastKind.Error,
+            aprovada ? ToastKind.Success : ToastKind.Danger,
             aprovada ? "Terminal desvinculado" : "Falha ao desvincular",
             aprovada ? finalEvent.MensagemOperador : (finalEvent.Erro ?? finalEvent.MensagemOperador),
             false);
@@ -235,6 +236,6 @@ public partial class AtivacaoViewModel : ObservableObject
             AtualizarStatusAtivacao();
         }
 
-        ResultadoPronto?.Invoke(aprovada ? ToastKind.Success : ToastKind.Error, aprovada ? "Terminal ativado" : "Falha na ativação", mensagem, false);
+        ResultadoPronto?.Invoke(aprovada ? ToastKind.Success : ToastKind.Danger, aprovada ? "Terminal ativado" : "Falha na ativação", mensagem, false);
     }
 }

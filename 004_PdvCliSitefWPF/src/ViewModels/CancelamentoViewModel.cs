@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PdvCliSitef.Domain.Models;
 using PdvCliSitef.WPF.Cli;
 using PdvCliSitef.WPF.Controls;
 using PdvCliSitef.WPF.Services;

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace PdvCliSitef.WPF.ViewModels;
 
 public enum EstadoVenda { Idle, Processando }
-public enum EstadoCancelamento { Idle, Processando }
 public enum EstadoReimpressao { Idle, Processando }
 public enum EstadoPix { Idle, Processando }
 public enum EstadoAtivacao { Idle, Processando }

@@ -31,7 +31,7 @@ public partial class PixPage : Page
             // joined with the platform newline, and the window is owned by the main window and
             // shown modeless.
             var textoCupom = string.Join(Environment.NewLine, _viewModel.LinhasCupomResultado);
-            var cupom = new CupomWindow(textoCupom) { Owner = Application.Current.MainWindow };
+            var cupom = new CupomWindow(textoCupom) { Owner = System.Windows.Application.Current.MainWindow };
             cupom.Show();
         }
     }

@@ -30,7 +30,7 @@ public partial class ReimpressaoPage : Page
             // The lines are joined with the platform newline into one text. The window is owned by
             // the main window and shown modeless, so the page stays usable.
             var textoCupom = string.Join(Environment.NewLine, _viewModel.LinhasCupom);
-            var cupom = new CupomWindow(textoCupom) { Owner = Application.Current.MainWindow };
+            var cupom = new CupomWindow(textoCupom) { Owner = System.Windows.Application.Current.MainWindow };
             cupom.Show();
         }
     }

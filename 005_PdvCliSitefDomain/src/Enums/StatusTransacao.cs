@@ -15,5 +15,9 @@ public enum StatusTransacao
     /// <summary>Erro na transação.</summary>
     Erro,
     /// <summary>Transação cancelada.</summary>
-    Cancelada
+    Cancelada,
+    /// <summary>Falha na venda (configuração, comunicação ou resposta sem NSU).</summary>
+    Falhou,
+    /// <summary>Exceção inesperada ao processar o comando.</summary>
+    ErroProcessamento
 }

@@ -1,5 +1,5 @@
 /*
- * Lists the four payment methods, one of which a Transacao takes at construction.
+ * Lists the payment methods, one of which a Transacao takes at construction.
  */
 namespace PdvCliSitef.Domain.Enums;
 
@@ -9,5 +9,8 @@ public enum TipoPagamento
     DebitoVista,
     CreditoVista,
     CreditoParceladoEstabelecimento,
-    CreditoParceladoAdministradora
+    CreditoParceladoAdministradora,
+    Cartao,
+    Pix,
+    Cheque
 }

@@ -279,7 +279,7 @@ public sealed record CliArgs
         // later), debit, one installment, no output file and no deferred confirmation.
         long  valor   = 0;
         string? output = null;
-        TipoPagamento tipo = TipoPagamento.Debito;
+        TipoPagamento tipo = TipoPagamento.DebitoVista;
         int numeroParcelas = 1;
         bool pendenciarConfirmacao = false;
 
@@ -340,13 +340,13 @@ public sealed record CliArgs
 
         // Because the type defaults to debit, --parcelas 3 without --tipo credito is rejected
         // here. An explicit --parcelas 1 with debit still passes.
-        if (tipo == TipoPagamento.Debito && numeroParcelas != 1)
+        if (tipo == TipoPagamento.DebitoVista && numeroParcelas != 1)
             return Erro("--parcelas so pode ser usado com --tipo credito.");
 
         // Example: --tipo credito --parcelas 3 gives CreditoParcelado with NumeroParcelas 3, while
         // --tipo credito alone stays Credito with 1.
-        if (tipo == TipoPagamento.Credito && numeroParcelas > 1)
-            tipo = TipoPagamento.CreditoParcelado;
+        if (tipo == TipoPagamento.CreditoVista && numeroParcelas > 1)
+            tipo = TipoPagamento.CreditoParceladoEstabelecimento;
 
         return (new CliArgs
         {
@@ -567,7 +567,7 @@ public sealed record CliArgs
         long   valor    = 0;
         string? nsu     = null;
         string? output  = null;
-        TipoPagamento tipo = TipoPagamento.Debito;
+        TipoPagamento tipo = TipoPagamento.DebitoVista;
 
         for (int i = 1; i < rawArgs.Count; i++)
         {
@@ -819,8 +819,8 @@ public sealed record CliArgs
     {
         var normalizado = valor.ToLowerInvariant();
         tipoPagamento = normalizado is "credito" or "crédito"
-            ? TipoPagamento.Credito
-            : TipoPagamento.Debito;
+            ? TipoPagamento.CreditoVista
+            : TipoPagamento.DebitoVista;
 
         // Returns true only for the four accepted spellings. This is what separates a real
         // "debito" from the Debito fallback.
