@@ -82,6 +82,15 @@ internal sealed class Ambiente : IDisposable
 
     public static Ambiente Real(params (string Chave, object Valor)[] extras) => new(true, extras);
 
+    /// <summary>Real mode, activated, with the PDVSiTef stand-in answering after atrasoMs.</summary>
+    public static Ambiente Operando(int atrasoMs = 0, params (string Chave, object Valor)[] extras)
+    {
+        var ambiente = Real(extras);
+        ambiente.Ativar();
+        ambiente.IniciarPdvSitef(atrasoMs);
+        return ambiente;
+    }
+
     /// <summary>Starts the SimpleTEF stand-in and activates the terminal through the CLI.</summary>
     public void Ativar()
     {

@@ -9,8 +9,6 @@ public class CliSiTefTests
     /// <summary>A sale whose answer never came in time: its record has no NSU.</summary>
     private static string VendaInterrompida(Ambiente ambiente)
     {
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef(atrasoMs: 5000);
         var venda = ambiente.Executar("venda --valor 1500");
         Assert.Equal("erro", venda.Campo("status"));
         Assert.Single(File.ReadAllLines(ambiente.Pendentes));
@@ -21,7 +19,7 @@ public class CliSiTefTests
     [Fact]
     public void PendenciaSemNsuEFinalizadaPelaCliSiTef()
     {
-        using var ambiente = Ambiente.Real(("TimeoutSegundos", 1));
+        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 1));
         var cupom = VendaInterrompida(ambiente);
         var id = File.ReadAllText(ambiente.VendasPendentes).Split("\"Id\": \"")[1][..8];
 
@@ -36,7 +34,7 @@ public class CliSiTefTests
     [Fact]
     public void PendenciaQueOTerminalNaoTemEMantida()
     {
-        using var ambiente = Ambiente.Real(("TimeoutSegundos", 1));
+        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 1));
         VendaInterrompida(ambiente);
         File.WriteAllText(ambiente.Pendentes, string.Empty);
         var registro = File.ReadAllText(ambiente.VendasPendentes);
@@ -52,9 +50,7 @@ public class CliSiTefTests
     [Fact]
     public void PendenciaInformadaPelaLinhaDeComando()
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
         File.WriteAllText(ambiente.Pendentes, "20261217;CUPOM-42\n20261217;CUPOM-43\n");
 
         var resultado = ambiente.Executar(
@@ -67,9 +63,7 @@ public class CliSiTefTests
     [Fact]
     public void ConsultaListaUmaLinhaPorPendenciaComIpDaLinhaDeComando()
     {
-        using var ambiente = Ambiente.Real(("IpSitef", ""));
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando(0, ("IpSitef", ""));
         File.WriteAllText(ambiente.Pendentes, "20261217;CUPOM-42\n20261217;CUPOM-43\n");
 
         var semIp = ambiente.Executar("consultar-pendencias");

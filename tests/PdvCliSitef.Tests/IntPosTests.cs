@@ -9,9 +9,7 @@ public class IntPosTests
     [Fact]
     public void VendaAprovadaEConfirmadaSemDeixarPendencia()
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         var resultado = ambiente.Executar("venda --valor 1500");
 
@@ -27,9 +25,7 @@ public class IntPosTests
     [Fact]
     public void VendaCreditoParceladaEnviaParcelas()
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         ambiente.Executar("venda --valor 30000 --tipo credito --parcelas 3");
 
@@ -43,9 +39,7 @@ public class IntPosTests
     [InlineData("negar", "NCN")]
     public void VendaPendenciadaEResolvidaDepois(string acao, string header)
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         var venda = ambiente.Executar("venda --valor 1500 --pendenciar-confirmacao");
         var id = venda.Campo("pendenciaId");
@@ -64,9 +58,7 @@ public class IntPosTests
     [Fact]
     public void PendenciaDesconhecidaSemCamposNaoEEncontrada()
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         var resultado = ambiente.Executar("pendencia-venda --acao aprovar --id 999");
 
@@ -77,9 +69,7 @@ public class IntPosTests
     [Fact]
     public void PixPagoEConfirmadoECancelado()
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         var pix = ambiente.Executar("pix --valor 5000");
         var cancelamento = ambiente.Executar("cancelamento-pix --valor 5000 --documento D123 --data 17062026");
@@ -97,23 +87,20 @@ public class IntPosTests
     [InlineData("cancelamento --valor 1500", false)]
     public void CancelamentoEnviaNsuSomenteQuandoInformado(string argumentos, bool comNsu)
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         var resultado = ambiente.Executar(argumentos);
 
         Assert.Equal("aprovada", resultado.Campo("status"));
-        Assert.Equal(comNsu, Assert.Single(ambiente.Requisicoes("CNC")).Contains("012-000 = 777\r\n"));
-        Assert.Equal(comNsu, ambiente.Requisicoes("CNC")[0].Contains("012-000"));
+        var cnc = Assert.Single(ambiente.Requisicoes("CNC"));
+        Assert.Equal(comNsu, cnc.Contains("012-000 = 777\r\n"));
+        Assert.Equal(comNsu, cnc.Contains("012-000"));
     }
 
     [Fact]
     public void ReimpressaoDevolveOUltimoComprovante()
     {
-        using var ambiente = Ambiente.Real();
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef();
+        using var ambiente = Ambiente.Operando();
 
         var venda = ambiente.Executar("venda --valor 1500");
         var reimpressao = ambiente.Executar("reimpressao");
@@ -125,9 +112,7 @@ public class IntPosTests
     [Fact]
     public void VendaSemRespostaNoTempoDaErroEMantemPendencia()
     {
-        using var ambiente = Ambiente.Real(("TimeoutSegundos", 1));
-        ambiente.Ativar();
-        ambiente.IniciarPdvSitef(atrasoMs: 5000);
+        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 1));
 
         var resultado = ambiente.Executar("venda --valor 1500");
 
