@@ -100,21 +100,7 @@ internal sealed class Ambiente : IDisposable
     }
 
     public void IniciarApi()
-    {
-        _api = Iniciar(Path.Combine("SimpleTefApi", "SimpleTefApi"), $"{PortaApi} SN123 12345678000199 LOJA-TESTE 000001 00000001");
-        for (var i = 0; i < 100; i++)
-        {
-            try
-            {
-                using var cliente = new TcpClient("127.0.0.1", PortaApi);
-                return;
-            }
-            catch (SocketException)
-            {
-                Thread.Sleep(100);
-            }
-        }
-    }
+        => _api = Iniciar(Path.Combine("SimpleTefApi", "SimpleTefApi"), $"{PortaApi} SN123 12345678000199 LOJA-TESTE 000001 00000001");
 
     public void EncerrarApi() => Encerrar(_api!);
 
@@ -169,6 +155,7 @@ internal sealed class Ambiente : IDisposable
         Directory.Delete(Pasta, recursive: true);
     }
 
+    /// <summary>Returns once the stand-in prints its first line, which it does when it is ready.</summary>
     private Process Iniciar(string stub, string argumentos)
     {
         var processo = Process.Start(new ProcessStartInfo(Path.Combine(Raiz, "stubs", Path.GetDirectoryName(stub)!, "bin", Configuracao, "net10.0", Path.GetFileName(stub)), argumentos)
@@ -176,6 +163,7 @@ internal sealed class Ambiente : IDisposable
             RedirectStandardOutput = true,
         })!;
         _processos.Add(processo);
+        processo.StandardOutput.ReadLine();
         return processo;
     }
 

@@ -19,7 +19,7 @@ public class CliSiTefTests
     [Fact]
     public void PendenciaSemNsuEFinalizadaPelaCliSiTef()
     {
-        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 1));
+        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 2));
         var cupom = VendaInterrompida(ambiente);
         var id = File.ReadAllText(ambiente.VendasPendentes).Split("\"Id\": \"")[1][..8];
 
@@ -34,7 +34,7 @@ public class CliSiTefTests
     [Fact]
     public void PendenciaQueOTerminalNaoTemEMantida()
     {
-        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 1));
+        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 2));
         VendaInterrompida(ambiente);
         File.WriteAllText(ambiente.Pendentes, string.Empty);
         var registro = File.ReadAllText(ambiente.VendasPendentes);

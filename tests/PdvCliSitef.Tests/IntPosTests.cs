@@ -112,12 +112,12 @@ public class IntPosTests
     [Fact]
     public void VendaSemRespostaNoTempoDaErroEMantemPendencia()
     {
-        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 1));
+        using var ambiente = Ambiente.Operando(5000, ("TimeoutSegundos", 2));
 
         var resultado = ambiente.Executar("venda --valor 1500");
 
         Assert.Equal(("erro", 3), (resultado.Campo("status"), resultado.Codigo));
-        Assert.Contains("nao respondeu ao CRT em 1 segundos", resultado.Campo("erro"));
+        Assert.Contains("nao respondeu ao CRT em 2 segundos", resultado.Campo("erro"));
         Assert.Contains("\"NSUSitef\": \"\"", File.ReadAllText(ambiente.VendasPendentes));
     }
 }
