@@ -19,26 +19,28 @@ public sealed class AtivacaoTerminalConfigurador
     private readonly SimpleTefDeviceCredentialStore _credentialStore;
     private readonly SimpleTefConfigurationCacheStore _cacheStore;
     private readonly SimpleTefConfigurationSynchronizer _sincronizador;
+    private readonly TerminalHealthChecker _healthChecker;
 
     public AtivacaoTerminalConfigurador(
         ConfiguracaoSitef config,
         SimpleTefClient client,
         SimpleTefDeviceCredentialStore credentialStore,
         SimpleTefConfigurationCacheStore cacheStore,
-        SimpleTefConfigurationSynchronizer sincronizador)
+        SimpleTefConfigurationSynchronizer sincronizador,
+        TerminalHealthChecker healthChecker)
     {
         _config = config;
         _client = client;
         _credentialStore = credentialStore;
         _cacheStore = cacheStore;
         _sincronizador = sincronizador;
+        _healthChecker = healthChecker;
     }
 
     private string CaminhoIni => Path.Combine(_config.DiretorioCliSiTef, "CONFITLS.INI");
 
-    public bool EstaAtivado()
-        => !string.IsNullOrWhiteSpace(IniPatcher.ObterValor(CaminhoIni, Secao, Chave))
-            && _credentialStore.HasActiveCredential();
+    // The token rule does not depend on the PDVSiTef process, so any value may be passed for it.
+    public bool EstaAtivado() => _healthChecker.ObterStatus(pdvSitefAberto: false).TokenAtivo;
 
     public async Task AtivarAsync(string? serialNumber, string codigoAtivacao, CancellationToken ct = default)
     {
