@@ -225,8 +225,10 @@ internal static class Program
     {
         var config = provider.GetRequiredService<ConfiguracaoSitef>();
         if (config.ModoHomologacao) { return new ResultadoCli { Status = "aprovada", CodigoSaida = 0, ValorCentavos = args.ValorCentavos, MensagemOperador = "HMG: confirmação de pendência simulada." }; }
-        // The terminal configuration is made valid before any terminal traffic on either path.
-        await provider.GetRequiredService<IConfiguracaoTerminalSincronizador>().GarantirConfiguracaoValidaAsync(ct);
+        // The terminal configuration is made valid before any terminal traffic on either path. A
+        // failure, Ctrl+C included, is returned as an error result with exit code 3.
+        try { await provider.GetRequiredService<IConfiguracaoTerminalSincronizador>().GarantirConfiguracaoValidaAsync(ct); }
+        catch (Exception ex) { await Console.Error.WriteLineAsync("Erro ao obter configuracao do terminal: " + ex.Message); return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = 0, MensagemOperador = "Nao foi possivel atualizar a configuracao do terminal.", Erro = ex.Message }; }
         var store = provider.GetRequiredService<VendaPendenteStore>();
         var clisitef = provider.GetRequiredService<ICliSitefService>();
         // A missing --id becomes an empty string. That string is used for the lookup, for the new

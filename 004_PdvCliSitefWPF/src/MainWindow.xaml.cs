@@ -103,8 +103,8 @@ public partial class MainWindow
 
         _consultandoStatus = true;
 
-        // An exception in the CLI call leaves all of these false, so a failed check shows the
-        // terminal as inactive and hides the gated pages.
+        // A failed check shows the terminal as inactive with its error, and keeps the last known
+        // token state, so the gated pages stay as they were.
         var tokenAtivo = false;
         var processoAberto = false;
         var ativo = false;
@@ -113,14 +113,16 @@ public partial class MainWindow
         try
         {
             var (_, status) = await _cli.ExecutarAsync(new[] { "health" });
-            tokenAtivo = status.TokenAtivo ?? false;
+            tokenAtivo = status.TokenAtivo ?? _tokenAtivoAnterior ?? false;
             processoAberto = status.PdvSitefAberto ?? false;
             ativo = status.Ativo ?? false;
             erroStatus = status.Erro;
         }
-        catch
+        catch (Exception ex)
         {
             // Falha na consulta de status; o próximo tick tenta novamente.
+            tokenAtivo = _tokenAtivoAnterior ?? false;
+            erroStatus = ex.Message;
         }
         finally
         {

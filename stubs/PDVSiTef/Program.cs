@@ -7,7 +7,7 @@
  *   CRT, CNC, CARTDIGI  approved, with a new NSU pair, product name, finalization code, operator
  *                       message and receipt lines built from the request (a PIX payment, 701-000
  *                       "0", also gets a QR code text in 107-000);
- *   ADM                 reprints the last receipt it issued;
+ *   ADM                 reprints the receipt of the NSU SiTef in 012-000, or else the last one;
  *   CNF, NCN            acknowledged with status 0.
  * An approved CRT is kept in <pendencias>/pendentes.txt, one "AAAAMMDD;cupom" line, until a CNF or
  * NCN with its coupon (002-000) arrives; the CliSiTef32I.dll stand-in reads and edits the same
@@ -22,6 +22,7 @@ var pedidoArquivo = Path.Combine(dirReq, "IntPos.001");
 var listaPendentes = Path.Combine(dirPendencias, "pendentes.txt");
 var proximoNsu = long.Parse(DateTime.Now.ToString("MMddHHmmss"));
 var ultimoCupom = new List<string>();
+var cuponsPorNsu = new Dictionary<string, List<string>>();
 Directory.CreateDirectory(dirReq);
 Directory.CreateDirectory(dirResp);
 Directory.CreateDirectory(dirPendencias);
@@ -54,8 +55,10 @@ while (true)
             break;
 
         case "ADM":
-            resposta.Add("030-000 = Reimpressao do ultimo comprovante");
-            resposta.AddRange(ultimoCupom.Select((l, i) => $"029-{i + 1:000} = {l}"));
+            var nsuReimpressao = pedido.GetValueOrDefault("012-000");
+            resposta.Add(nsuReimpressao is null ? "030-000 = Reimpressao do ultimo comprovante" : $"030-000 = Reimpressao do NSU {nsuReimpressao}");
+            resposta.AddRange((nsuReimpressao is null ? ultimoCupom : cuponsPorNsu.GetValueOrDefault(nsuReimpressao, []))
+                .Select((l, i) => $"029-{i + 1:000} = {l}"));
             break;
 
         default:
@@ -73,6 +76,7 @@ while (true)
                 ultimoCupom.Add($"PARCELAS: {parcelas}");
             ultimoCupom.Add($"NSU SITEF: {nsuSitef}  NSU HOST: {nsuHost}");
             ultimoCupom.Add($"{agora:dd/MM/yyyy HH:mm:ss}");
+            cuponsPorNsu[nsuSitef] = ultimoCupom;
 
             resposta.Add($"010-000 = {produto}");
             resposta.Add($"012-000 = {nsuHost}");

@@ -56,7 +56,7 @@ public class IntPosTests
     }
 
     [Fact]
-    public void PendenciaDesconhecidaSemCamposNaoEEncontrada()
+    public void PendenciaDesconhecidaOuSemConfiguracaoDaErro()
     {
         using var ambiente = Ambiente.Operando();
 
@@ -64,6 +64,12 @@ public class IntPosTests
 
         Assert.Equal(("erro", 3), (resultado.Campo("status"), resultado.Codigo));
         Assert.Equal("Pendencia nao encontrada.", resultado.Campo("mensagemOperador"));
+
+        File.Delete(Path.Combine(ambiente.Dados, "simpletef-configuracao.json"));
+        ambiente.EncerrarApi();
+        var semConfiguracao = ambiente.Executar("pendencia-venda --acao aprovar --id 999");
+
+        Assert.Equal(("erro", 3), (semConfiguracao.Campo("status"), semConfiguracao.Codigo));
     }
 
     [Fact]
@@ -98,15 +104,33 @@ public class IntPosTests
     }
 
     [Fact]
-    public void ReimpressaoDevolveOUltimoComprovante()
+    public void ReimpressaoDevolveOUltimoComprovanteOuODoNsu()
     {
         using var ambiente = Ambiente.Operando();
 
-        var venda = ambiente.Executar("venda --valor 1500");
+        var primeira = ambiente.Executar("venda --valor 1500");
+        var venda = ambiente.Executar("venda --valor 2500");
         var reimpressao = ambiente.Executar("reimpressao");
+        var especifica = ambiente.Executar($"reimpressao --nsu-sitef {primeira.Campo("nsuSitef")}");
 
         Assert.Equal("aprovada", reimpressao.Campo("status"));
         Assert.Equal(venda.Linhas, reimpressao.Linhas);
+        Assert.Equal(primeira.Linhas, especifica.Linhas);
+    }
+
+    [Fact]
+    public void VendaNaoSobrescrevePendenciasIlegiveis()
+    {
+        using var ambiente = Ambiente.Operando();
+        ambiente.Executar("venda --valor 1500 --pendenciar-confirmacao");
+        var truncado = File.ReadAllText(ambiente.VendasPendentes)[..60];
+        File.WriteAllText(ambiente.VendasPendentes, truncado);
+
+        var resultado = ambiente.Executar("venda --valor 2500");
+
+        Assert.Equal(("erro", 3), (resultado.Campo("status"), resultado.Codigo));
+        Assert.Equal(truncado, File.ReadAllText(ambiente.VendasPendentes));
+        Assert.Single(ambiente.Requisicoes("CRT"));
     }
 
     [Fact]

@@ -1,9 +1,9 @@
 /*
  * Asks the terminal for an ADM reprint, with field 501-001 enabling the reprint position, and maps
  * the reply to a result. The request ID and reply are kept so ConfirmarImpressaoAsync can answer
- * CNF or NCN for that reprint. Both public reprint methods go through EnviarAdmAsync, and each
- * call replaces the stored pair. Communication errors and token cancellation are returned as
- * results, not thrown.
+ * CNF or NCN for that reprint. Both public reprint methods go through EnviarAdmAsync, the specific
+ * one with its NSU in field 012-000, and each call replaces the stored pair. Communication errors
+ * and token cancellation are returned as results, not thrown.
  */
 using Microsoft.Extensions.Logging;
 using PdvCliSitef.Application.Interfaces;
@@ -30,7 +30,7 @@ public sealed class ReimpressaoService : IReimpressaoService
     public Task<ResultadoReimpressao> ReimprimirUltimoAsync(CancellationToken ct = default)
     {
         _logger.LogInformation("ADM Reimpressão — último comprovante");
-        return EnviarAdmAsync(ct);
+        return EnviarAdmAsync(null, ct);
     }
 
     public Task<ResultadoReimpressao> ReimprimirEspecificaAsync(string nsuSitef, CancellationToken ct = default)
@@ -41,7 +41,7 @@ public sealed class ReimpressaoService : IReimpressaoService
             throw new ArgumentException("NSU SiTef é obrigatório para reimpressão específica.", nameof(nsuSitef));
 
         _logger.LogInformation("ADM Reimpressão — específica NSU={NSU}", nsuSitef);
-        return EnviarAdmAsync(ct);
+        return EnviarAdmAsync(nsuSitef, ct);
     }
 
     public async Task ConfirmarImpressaoAsync(bool imprimiu, CancellationToken ct = default)
@@ -80,7 +80,7 @@ public sealed class ReimpressaoService : IReimpressaoService
         }
     }
 
-    private async Task<ResultadoReimpressao> EnviarAdmAsync(CancellationToken ct)
+    private async Task<ResultadoReimpressao> EnviarAdmAsync(string? nsuSitef, CancellationToken ct)
     {
         // Eight-digit time-based ID, so 16:42:07.05 gives "16420705". Field 002-000 gets a
         // separate yyyyMMddHHmmss stamp.
@@ -99,6 +99,9 @@ public sealed class ReimpressaoService : IReimpressaoService
                 ["501-001"] = ControleTransacoesSitef.ReimpressaoAdministrativa(),
             }
         };
+        // As in a cancellation, a specific transaction's NSU goes in field 012-000.
+        if (nsuSitef is not null)
+            solicitacao.Campos["012-000"] = nsuSitef;
 
         try
         {

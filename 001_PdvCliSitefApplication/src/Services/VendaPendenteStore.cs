@@ -1,7 +1,8 @@
 /*
  * Persists pending sale confirmations as an indented JSON list in a per-user application data
- * file. It rereads the whole file on every call and rewrites it on each change. A static lock
- * serializes all operations of every instance in the process, and IDs are compared ignoring case.
+ * file. It rereads the whole file on every call and rewrites it on each change, never over a file
+ * it could not read. A static lock serializes all operations of every instance in the process, and
+ * IDs are compared ignoring case.
  */
 using System.Text.Json;
 using PdvCliSitef.Application.Models;
@@ -42,7 +43,7 @@ public sealed class VendaPendenteStore
     {
         lock (Sync)
         {
-            var pendencias = Ler();
+            var pendencias = Ler(paraGravar: true);
             // Works as an upsert: an entry with the same ID, in any case, is replaced, and the new
             // one goes to the end.
             pendencias.RemoveAll(p => p.Id.Equals(pendencia.Id, StringComparison.OrdinalIgnoreCase));
@@ -65,7 +66,7 @@ public sealed class VendaPendenteStore
         }
     }
 
-    private List<VendaPendenteConfirmacao> Ler()
+    private List<VendaPendenteConfirmacao> Ler(bool paraGravar = false)
     {
         if (!File.Exists(CaminhoArquivo))
             return [];
@@ -75,10 +76,13 @@ public sealed class VendaPendenteStore
             var json = File.ReadAllText(CaminhoArquivo);
             return JsonSerializer.Deserialize<List<VendaPendenteConfirmacao>>(json, _jsonOptions) ?? [];
         }
-        catch
+        catch (Exception ex)
         {
-            // Any read or parse failure yields an empty list, so callers see no pending sales
-            // rather than an exception.
+            // A read or parse failure yields an empty list for a reader, which sees no pending
+            // sales. Adicionar gets the failure instead, so it never overwrites sales it could not
+            // read.
+            if (paraGravar)
+                throw new InvalidDataException($"Nao foi possivel ler {CaminhoArquivo}: {ex.Message}", ex);
             return [];
         }
     }

@@ -5,7 +5,8 @@
  * before sending it. On approval it adds the sale to the session history, re-records the pending
  * sale with the response data and may save a PDF receipt. The id, coupon, amount and response of
  * the latest sale live in fields, so ConfirmarImpressaoAsync must follow RealizarVendaAsync before
- * the next sale starts, and it sends "CNF" or "NCN" for that sale.
+ * the next sale starts, and it sends "CNF" or "NCN" for that sale, then drops its pending
+ * record.
  */
 using System.Globalization;
 using PdvCliSitef.Application.Interfaces;
@@ -257,18 +258,21 @@ public sealed class VendaService : IVendaService
 
         _logger.LogInformation("Enviando {Header} para transação ID={Id}", header, _ultimoId);
 
-        // Any exception, cancellation included, is logged and swallowed, so the caller cannot tell
-        // whether the confirmation reached the terminal.
+        // Any exception, cancellation included, is logged and rethrown, so the caller knows the
+        // confirmation did not reach the terminal and keeps the sale pending.
         try
         {
             var solicitacao = new SolicitacaoSitef { Header = header, Campos = campos };
             // The last-sale fields are not cleared afterwards, so a second call sends the same
             // confirmation again.
             await _clisitef.EnviarTransacaoAsync(solicitacao, ct);
+            // Once sent, the sale is no longer pending.
+            _pendencias?.Remover(_ultimoId);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Erro ao enviar {Header} para o SiTef", header);
+            throw;
         }
     }
 

@@ -327,8 +327,8 @@ public sealed class CliSiTefFinalizacaoService
     }
 
     /// <summary>
-    /// Decodes up to the first zero byte, or the whole buffer when there is none, using
-    /// Encoding.Default, and trims the result.
+    /// Decodes up to the first zero byte, or the whole buffer when there is none, as the library's
+    /// ANSI text (Latin-1), and trims the result.
     /// </summary>
     private static string TextoBuffer(byte[] buffer)
     {
@@ -338,7 +338,7 @@ public sealed class CliSiTefFinalizacaoService
             nul = buffer.Length;
         }
 
-        return Encoding.Default.GetString(buffer, 0, nul).Trim();
+        return Encoding.Latin1.GetString(buffer, 0, nul).Trim();
     }
 
     /// <summary>
