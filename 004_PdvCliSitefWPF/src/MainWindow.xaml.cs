@@ -105,7 +105,7 @@ public partial class MainWindow
 
         // A failed check shows the terminal as inactive with its error, and keeps the last known
         // token state, so the gated pages stay as they were.
-        var tokenAtivo = false;
+        var tokenAtivo = _tokenAtivoAnterior ?? false;
         var processoAberto = false;
         var ativo = false;
         string? erroStatus = null;
@@ -113,7 +113,7 @@ public partial class MainWindow
         try
         {
             var (_, status) = await _cli.ExecutarAsync(new[] { "health" });
-            tokenAtivo = status.TokenAtivo ?? _tokenAtivoAnterior ?? false;
+            tokenAtivo = status.TokenAtivo ?? tokenAtivo;
             processoAberto = status.PdvSitefAberto ?? false;
             ativo = status.Ativo ?? false;
             erroStatus = status.Erro;
@@ -121,7 +121,6 @@ public partial class MainWindow
         catch (Exception ex)
         {
             // Falha na consulta de status; o próximo tick tenta novamente.
-            tokenAtivo = _tokenAtivoAnterior ?? false;
             erroStatus = ex.Message;
         }
         finally
