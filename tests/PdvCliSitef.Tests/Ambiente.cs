@@ -61,7 +61,7 @@ internal sealed class Ambiente : IDisposable
 
         Directory.CreateDirectory(Path.GetDirectoryName(Dados)!);
         Directory.CreateDirectory(CliSiTef);
-        var saidaCli = Path.Combine(Raiz, "002_Cli", "bin", Configuracao, "net10.0");
+        var saidaCli = Path.Combine(Raiz, "src", "PdvCliSitef.CLI", "bin", Configuracao, "net10.0");
         foreach (var arquivo in Directory.GetFiles(saidaCli, "*", SearchOption.AllDirectories))
         {
             var destino = Path.Combine(App, Path.GetRelativePath(saidaCli, arquivo));
