@@ -37,10 +37,10 @@ internal static class Program
         var (cliArgs, erroParse) = CliArgs.Parse(args);
         // Help wins over a parse error. The help text is printed either way, but the exit code is
         // 3 when parsing also failed, so a calling script can still detect bad arguments.
-        if (cliArgs.Comando == CliComando.Ajuda) { Console.WriteLine(CliArgs.Ajuda); return erroParse == null ? 0 : 3; }
+        if (cliArgs.Comando == CliComando.Ajuda) { Console.WriteLine(CliArgs.Ajuda); return erroParse == null ? CodigosSaida.Aprovada : CodigosSaida.Erro; }
         // A parse error writes no JSON at all; only the message and a usage hint go to standard
         // error.
-        if (erroParse != null) { await Console.Error.WriteLineAsync("Erro: " + erroParse); await Console.Error.WriteLineAsync("Use: PdvCliSitef.exe --help"); return 3; }
+        if (erroParse != null) { await Console.Error.WriteLineAsync("Erro: " + erroParse); await Console.Error.WriteLineAsync("Use: PdvCliSitef.exe --help"); return CodigosSaida.Erro; }
         // appsettings.json is optional. When it is absent, ConfiguracaoSitef keeps its default
         // property values, and those decide between the simulator and the real service below.
         var configuration = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json", optional: true).Build();
@@ -56,8 +56,8 @@ internal static class Program
         services.AddSingleton(configuracao);
         // ModoHomologacao selects the simulator in place of the real CliSitefService for every
         // command in this run.
-        if (configuracao.ModoHomologacao) { services.AddSingleton<ICliSitefService, PdvCliSitef.Infrastructure.IntPos.SimuladorCliSitefService>(); }
-        else { services.AddSingleton<ICliSitefService, PdvCliSitef.Infrastructure.IntPos.CliSitefService>(); }
+        if (configuracao.ModoHomologacao) { services.AddSingleton<ICliSitefService, SimuladorCliSitefService>(); }
+        else { services.AddSingleton<ICliSitefService, CliSitefService>(); }
         services.AddSingleton<IVendaService, VendaService>();
         services.AddSingleton<IPixService, PixService>();
         services.AddSingleton<ICancelamentoService, CancelamentoService>();
@@ -88,7 +88,7 @@ internal static class Program
         // A non-null result from the activation check replaces the command; otherwise the switch
         // awaits the matching handler. Health runs synchronously, and ConsultarPendencias receives
         // no token. An unmatched command throws before any JSON is written.
-        var resultado = Program.VerificarAtivacaoTerminal(cliArgs.Comando, provider) ?? (cliArgs.Comando switch { CliComando.Venda => await Program.ExecutarVendaAsync(cliArgs, provider, cts.Token), CliComando.Pix => await Program.ExecutarPixAsync(cliArgs, provider, cts.Token), CliComando.Cancelamento => await Program.ExecutarCancelamentoAsync(cliArgs, provider, cts.Token), CliComando.CancelamentoPix => await Program.ExecutarCancelamentoPixAsync(cliArgs, provider, cts.Token), CliComando.Reimpressao => await Program.ExecutarReimpressaoAsync(cliArgs, provider, cts.Token), CliComando.PendenciaVenda => await Program.ResolverPendenciaVendaAsync(cliArgs, provider, cts.Token), CliComando.ConsultarPendencias => await Program.ConsultarPendenciasAsync(cliArgs, provider), CliComando.Ativacao => await Program.ExecutarAtivacaoAsync(cliArgs, provider, cts.Token), CliComando.Desativacao => await Program.ExecutarDesativacaoAsync(provider, cts.Token), CliComando.Health => Program.ObterHealth(provider), _ => throw new InvalidOperationException($"Comando não tratado: {cliArgs.Comando}") });
+        var resultado = VerificarAtivacaoTerminal(cliArgs.Comando, provider) ?? (cliArgs.Comando switch { CliComando.Venda => await ExecutarVendaAsync(cliArgs, provider, cts.Token), CliComando.Pix => await ExecutarPixAsync(cliArgs, provider, cts.Token), CliComando.Cancelamento => await ExecutarCancelamentoAsync(cliArgs, provider, cts.Token), CliComando.CancelamentoPix => await ExecutarCancelamentoPixAsync(cliArgs, provider, cts.Token), CliComando.Reimpressao => await ExecutarReimpressaoAsync(cliArgs, provider, cts.Token), CliComando.PendenciaVenda => await ResolverPendenciaVendaAsync(cliArgs, provider, cts.Token), CliComando.ConsultarPendencias => await ConsultarPendenciasAsync(cliArgs, provider), CliComando.Ativacao => await ExecutarAtivacaoAsync(cliArgs, provider, cts.Token), CliComando.Desativacao => await ExecutarDesativacaoAsync(provider, cts.Token), CliComando.Health => ObterHealth(provider), _ => throw new InvalidOperationException($"Comando não tratado: {cliArgs.Comando}") });
         // Output uses camelCase names, indented layout, and leaves out null properties, so a
         // cleared pendenciaId does not appear. The relaxed encoder keeps accented characters
         // literal instead of writing escape sequences.
@@ -112,7 +112,7 @@ internal static class Program
         if (provider.GetRequiredService<ConfiguracaoSitef>().ModoHomologacao) return null;
         if (comando is CliComando.Ativacao or CliComando.Desativacao or CliComando.Health) return null;
         try { var status = provider.GetRequiredService<TerminalHealthChecker>().ObterStatus(); return status.Ativo ? null : ResultadoCli.DeHealth(status); }
-        catch (Exception ex) { return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = 0, MensagemOperador = "Não foi possível verificar a ativação do terminal.", Erro = ex.Message }; }
+        catch (Exception ex) { return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = 0, MensagemOperador = "Não foi possível verificar a ativação do terminal.", Erro = ex.Message }; }
     }
 
     /// <summary>
@@ -224,11 +224,11 @@ internal static class Program
     internal static async Task<ResultadoCli> ResolverPendenciaVendaAsync(CliArgs args, IServiceProvider provider, CancellationToken ct)
     {
         var config = provider.GetRequiredService<ConfiguracaoSitef>();
-        if (config.ModoHomologacao) { return new ResultadoCli { Status = "aprovada", CodigoSaida = 0, ValorCentavos = args.ValorCentavos, MensagemOperador = "HMG: confirmação de pendência simulada." }; }
+        if (config.ModoHomologacao) { return new ResultadoCli { Status = "aprovada", CodigoSaida = CodigosSaida.Aprovada, ValorCentavos = args.ValorCentavos, MensagemOperador = "HMG: confirmação de pendência simulada." }; }
         // The terminal configuration is made valid before any terminal traffic on either path. A
         // failure, Ctrl+C included, is returned as an error result with exit code 3.
         try { await provider.GetRequiredService<IConfiguracaoTerminalSincronizador>().GarantirConfiguracaoValidaAsync(ct); }
-        catch (Exception ex) { await Console.Error.WriteLineAsync("Erro ao obter configuracao do terminal: " + ex.Message); return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = 0, MensagemOperador = "Nao foi possivel atualizar a configuracao do terminal.", Erro = ex.Message }; }
+        catch (Exception ex) { await Console.Error.WriteLineAsync("Erro ao obter configuracao do terminal: " + ex.Message); return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = 0, MensagemOperador = "Nao foi possivel atualizar a configuracao do terminal.", Erro = ex.Message }; }
         var store = provider.GetRequiredService<VendaPendenteStore>();
         var clisitef = provider.GetRequiredService<ICliSitefService>();
         // A missing --id becomes an empty string. That string is used for the lookup, for the new
@@ -237,7 +237,7 @@ internal static class Program
         // A stored record takes precedence. Command-line values are used only when the id is not
         // in the store, and their absence yields null.
         var pendencia = store.Obter(id) ?? CriarPendenciaInformada(args, id);
-        if (pendencia == null) return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = 0, MensagemOperador = "Pendencia nao encontrada.", Erro = $"Nao existe venda pendente com id {id}." };
+        if (pendencia == null) return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = 0, MensagemOperador = "Pendencia nao encontrada.", Erro = $"Nao existe venda pendente com id {id}." };
         // Only the exact value "aprovar" approves. Any other action, including none, sends NCN.
         var aprovar = args.AcaoPendencia == "aprovar";
         var header = aprovar ? "CNF" : "NCN";
@@ -262,19 +262,19 @@ internal static class Program
                 // exit code 3 together with the finalizer's detail text.
                 if (!resultadoFinalizacao.Confirmado)
                 {
-                    return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = pendencia.ValorCentavos, MensagemOperador = "Finalizacao via CliSiTef nao pode ser confirmada; pendencia mantida.", NsuSitef = pendencia.NSUSitef, NsuHost = pendencia.NSUHost, PendenciaId = id, Erro = resultadoFinalizacao.Detalhe };
+                    return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = pendencia.ValorCentavos, MensagemOperador = "Finalizacao via CliSiTef nao pode ser confirmada; pendencia mantida.", NsuSitef = pendencia.NSUSitef, NsuHost = pendencia.NSUHost, PendenciaId = id, Erro = resultadoFinalizacao.Detalhe };
                 }
 
                 // The record is removed only after the finalizer reports Confirmado.
                 store.Remover(id);
-                return new ResultadoCli { Status = "aprovada", CodigoSaida = 0, ValorCentavos = pendencia.ValorCentavos, MensagemOperador = aprovar ? "Venda pendente finalizada via CliSiTef; confirmacao enviada." : "Venda pendente finalizada via CliSiTef; cancelamento enviado.", NsuSitef = pendencia.NSUSitef, NsuHost = pendencia.NSUHost, LinhasCupom = pendencia.LinhasCupom, PendenciaId = id };
+                return new ResultadoCli { Status = "aprovada", CodigoSaida = CodigosSaida.Aprovada, ValorCentavos = pendencia.ValorCentavos, MensagemOperador = aprovar ? "Venda pendente finalizada via CliSiTef; confirmacao enviada." : "Venda pendente finalizada via CliSiTef; cancelamento enviado.", NsuSitef = pendencia.NSUSitef, NsuHost = pendencia.NSUHost, LinhasCupom = pendencia.LinhasCupom, PendenciaId = id };
             }
             catch (Exception ex)
             {
                 await Console.Error.WriteLineAsync("Erro ao finalizar via CliSiTef DLL: " + ex.Message);
                 // The error text lists the missing keys followed by the finalizer's exception
                 // message; the stored record is left untouched.
-                return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = pendencia.ValorCentavos, MensagemOperador = "Pendencia sem dados IntPos completos e falha na finalizacao via CliSiTef.", NsuSitef = pendencia.NSUSitef, NsuHost = pendencia.NSUHost, PendenciaId = id, Erro = "Campos IntPos ausentes: " + string.Join(", ", camposFaltantes) + ". Tentativa via CliSiTef: " + ex.Message };
+                return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = pendencia.ValorCentavos, MensagemOperador = "Pendencia sem dados IntPos completos e falha na finalizacao via CliSiTef.", NsuSitef = pendencia.NSUSitef, NsuHost = pendencia.NSUHost, PendenciaId = id, Erro = "Campos IntPos ausentes: " + string.Join(", ", camposFaltantes) + ". Tentativa via CliSiTef: " + ex.Message };
             }
         }
 
@@ -308,7 +308,7 @@ internal static class Program
             return new ResultadoCli
             {
                 Status = "aprovada",
-                CodigoSaida = 0,
+                CodigoSaida = CodigosSaida.Aprovada,
                 ValorCentavos = pendencia.ValorCentavos,
                 MensagemOperador = aprovar ? "Venda pendente aprovada; CNF enviado." : "Venda pendente negada; NCN enviado.",
                 NsuSitef = pendencia.NSUSitef,
@@ -323,7 +323,7 @@ internal static class Program
             return new ResultadoCli
             {
                 Status = "erro",
-                CodigoSaida = 3,
+                CodigoSaida = CodigosSaida.Erro,
                 ValorCentavos = pendencia.ValorCentavos,
                 MensagemOperador = "Falha ao confirmar venda pendente.",
                 NsuSitef = pendencia.NSUSitef,
@@ -342,7 +342,7 @@ internal static class Program
     /// </summary>
     internal static async Task<ResultadoCli> ConsultarPendenciasAsync(CliArgs args, IServiceProvider provider)
     {
-        if (provider.GetRequiredService<ConfiguracaoSitef>().ModoHomologacao) { return new ResultadoCli { Status = "aprovada", CodigoSaida = 0, ValorCentavos = 0, MensagemOperador = "HMG: não há pendências reais no simulador." }; }
+        if (provider.GetRequiredService<ConfiguracaoSitef>().ModoHomologacao) { return new ResultadoCli { Status = "aprovada", CodigoSaida = CodigosSaida.Aprovada, ValorCentavos = 0, MensagemOperador = "HMG: não há pendências reais no simulador." }; }
         try
         {
             await provider.GetRequiredService<IConfiguracaoTerminalSincronizador>().GarantirConfiguracaoValidaAsync(default);
@@ -357,12 +357,12 @@ internal static class Program
             var campos = provider.GetRequiredService<CliSiTefFinalizacaoService>().ConsultarPendenciasTerminal()
                 .Select(c => $"Comando={c.Comando}; TipoCampo={c.TipoCampo}; TamMin={c.TamMinimo}; TamMax={c.TamMaximo}; Valor={c.Valor}")
                 .ToList();
-            return new ResultadoCli { Status = "aprovada", CodigoSaida = 0, ValorCentavos = 0, MensagemOperador = $"Consulta concluida. {campos.Count} campo(s) retornado(s).", LinhasCupom = campos };
+            return new ResultadoCli { Status = "aprovada", CodigoSaida = CodigosSaida.Aprovada, ValorCentavos = 0, MensagemOperador = $"Consulta concluida. {campos.Count} campo(s) retornado(s).", LinhasCupom = campos };
         }
         catch (Exception ex)
         {
             await Console.Error.WriteLineAsync("Erro ao consultar pendencias: " + ex.Message);
-            return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = 0, MensagemOperador = "Falha ao consultar pendencias do terminal.", Erro = ex.Message };
+            return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = 0, MensagemOperador = "Falha ao consultar pendencias do terminal.", Erro = ex.Message };
         }
     }
 
@@ -422,7 +422,7 @@ internal static class Program
     /// </summary>
     internal static async Task<ResultadoCli> ExecutarPixAsync(CliArgs args, IServiceProvider provider, CancellationToken ct)
     {
-        var pixService = provider.GetRequiredService<PdvCliSitef.Application.Interfaces.IPixService>();
+        var pixService = provider.GetRequiredService<IPixService>();
         await Console.Error.WriteLineAsync($"Iniciando pagamento PIX — R$ {args.ValorCentavos / 100m:F2}...");
         Application.Models.ResultadoPix resultado;
         try
@@ -456,7 +456,7 @@ internal static class Program
     /// </summary>
     internal static async Task<ResultadoCli> ExecutarCancelamentoAsync(CliArgs args, IServiceProvider provider, CancellationToken ct)
     {
-        var cancelamentoService = provider.GetRequiredService<PdvCliSitef.Application.Interfaces.ICancelamentoService>();
+        var cancelamentoService = provider.GetRequiredService<ICancelamentoService>();
         var desc = args.NsuSitef != null ? $"NSU {args.NsuSitef}" : "última transação";
         await Console.Error.WriteLineAsync($"Iniciando cancelamento — R$ {args.ValorCentavos / 100m:F2} ({desc})...");
         Application.Models.ResultadoCancelamento resultado;
@@ -493,7 +493,7 @@ internal static class Program
     /// </summary>
     internal static async Task<ResultadoCli> ExecutarCancelamentoPixAsync(CliArgs args, IServiceProvider provider, CancellationToken ct)
     {
-        var pixService = provider.GetRequiredService<PdvCliSitef.Application.Interfaces.IPixService>();
+        var pixService = provider.GetRequiredService<IPixService>();
         await Console.Error.WriteLineAsync($"Iniciando cancelamento PIX — R$ {args.ValorCentavos / 100m:F2} (doc: {args.Documento}, data: {args.DataTransacao})...");
         Application.Models.ResultadoPix resultado;
         try
@@ -637,7 +637,7 @@ internal static class Program
         {
             // A failure of the checker is reported as inactive with exit code 3, rather than
             // propagating to Main.
-            return new ResultadoCli { Status = "erro", CodigoSaida = 3, ValorCentavos = 0, MensagemOperador = "Não foi possível verificar o status do terminal.", Ativo = false, Erro = ex.Message };
+            return new ResultadoCli { Status = "erro", CodigoSaida = CodigosSaida.Erro, ValorCentavos = 0, MensagemOperador = "Não foi possível verificar o status do terminal.", Ativo = false, Erro = ex.Message };
         }
     }
 }
