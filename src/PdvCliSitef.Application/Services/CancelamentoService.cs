@@ -46,7 +46,7 @@ public sealed class CancelamentoService : ICancelamentoService
         var data = DateTime.Now.ToString("yyyyMMddHHmmss");
 
         // Cents become a two-decimal amount: 12345 gives 123.45m, which is formatted as "123,45".
-        var valor = (decimal)solicitacao.ValorCentavos / 100m;
+        var valor = solicitacao.ValorCentavos / 100m;
         var valorFormatado = valor.ToString("F2", PtBr);
 
         var campos = new Dictionary<string, string>

@@ -51,7 +51,7 @@ public sealed class PixService : IPixService
         // both 001-000 and 002-000.
         var id = DateTime.Now.ToString("HHmmssff");
         // 12345 cents becomes "123,45" in the pt-BR format.
-        var valorFormatado = ((decimal)solicitacao.ValorCentavos / 100m).ToString("F2", PtBr);
+        var valorFormatado = (solicitacao.ValorCentavos / 100m).ToString("F2", PtBr);
 
         _idPagamento = id;
         // Cleared before sending, so a failed or interrupted payment leaves nothing for the
@@ -123,7 +123,7 @@ public sealed class PixService : IPixService
             solicitacao.ValorCentavos, solicitacao.Documento);
 
         var id = DateTime.Now.ToString("HHmmssff");
-        var valorFormatado = ((decimal)solicitacao.ValorCentavos / 100m).ToString("F2", PtBr);
+        var valorFormatado = (solicitacao.ValorCentavos / 100m).ToString("F2", PtBr);
 
         // Reset before sending, as in the payment, so a failed cancellation cannot be confirmed
         // with a stale reply.

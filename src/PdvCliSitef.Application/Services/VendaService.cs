@@ -120,7 +120,7 @@ public sealed class VendaService : IVendaService
         var cupomFiscal  = DateTime.Now.ToString("yyyyMMddHHmmss");
         // Integer centavos become decimal reais before formatting: 12345 gives 123.45, sent as
         // "123,45" because F2 in pt-BR has no thousands separator.
-        var valorReais   = (decimal)solicitacao.ValorCentavos / 100m;
+        var valorReais   = solicitacao.ValorCentavos / 100m;
 
         var campos = new Dictionary<string, string>
         {
