@@ -184,12 +184,12 @@ public sealed class PixService : IPixService
     private static ResultadoPix ConstruirResultadoFinanceiro(RespostaSitef resposta)
     {
         // True when either NSU came back; a status 0 reply with neither NSU becomes Erro.
-        var comprovanteReimpresso = !string.IsNullOrEmpty(resposta.NSUSitef) || !string.IsNullOrEmpty(resposta.NSUHost);
+        var possuiNsu = !string.IsNullOrEmpty(resposta.NSUSitef) || !string.IsNullOrEmpty(resposta.NSUHost);
         // Code 1 is Negada and any other code is Erro. The operator message is copied into Erro
         // only for the Erro status.
         var status = resposta.StatusTransacao switch
         {
-            0 when comprovanteReimpresso => StatusTransacao.Aprovada,
+            0 when possuiNsu => StatusTransacao.Aprovada,
             0 => StatusTransacao.Erro,
             1 => StatusTransacao.Negada,
             _ => StatusTransacao.Erro,
