@@ -154,8 +154,8 @@ public partial class AtivacaoViewModel : ObservableObject
         // Progress<T> captures the synchronization context at creation, so CLI messages update the
         // bound property on the UI thread.
         var progress = new Progress<string>(msg => MensagemOperador = msg);
-        var (_, finalEvent) = await _cli.ExecutarAsync(args, progress, ct, stdinContent);
-        AplicarResultado(finalEvent);
+        var (_, resultado) = await _cli.ExecutarAsync(args, progress, ct, stdinContent);
+        AplicarResultado(resultado);
     }
 
     [RelayCommand]
@@ -179,13 +179,13 @@ public partial class AtivacaoViewModel : ObservableObject
         var progress = new Progress<string>(msg => MensagemOperador = msg);
         // Unlinking passes no cancel token, so once confirmed it cannot be cancelled from this
         // screen.
-        var (_, finalEvent) = await _cli.ExecutarAsync(["desativacao"], progress, CancellationToken.None);
+        var (_, resultado) = await _cli.ExecutarAsync(["desativacao"], progress, CancellationToken.None);
 
         Estado = EstadoAtivacao.Idle;
         MensagemOperador = string.Empty;
         // On success the fields are cleared and the status is read again from disk instead of
         // being set directly.
-        var aprovada = finalEvent.Status == "aprovada";
+        var aprovada = resultado.Status == "aprovada";
         if (aprovada)
         {
             NumeroSeriePinpad = string.Empty;
@@ -196,7 +196,7 @@ public partial class AtivacaoViewModel : ObservableObject
         ResultadoPronto?.Invoke(
             aprovada ? ToastKind.Success : ToastKind.Danger,
             aprovada ? "Terminal desvinculado" : "Falha ao desvincular",
-            aprovada ? finalEvent.MensagemOperador : (finalEvent.Erro ?? finalEvent.MensagemOperador),
+            aprovada ? resultado.MensagemOperador : (resultado.Erro ?? resultado.MensagemOperador),
             false);
     }
 

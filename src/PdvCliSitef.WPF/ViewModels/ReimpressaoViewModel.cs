@@ -54,12 +54,12 @@ public partial class ReimpressaoViewModel : ObservableObject
         // Progress<T> posts each report to the context it was created on, so the operator message
         // updates on the UI thread.
         var progress = new Progress<string>(msg => MensagemOperador = msg);
-        var (stdout, resultado) = await _cli.ExecutarAsync(args, progress, ct);
+        var (_, resultado) = await _cli.ExecutarAsync(args, progress, ct);
         
         AplicarResultado(resultado);
     }
 
-    private void AplicarResultado(Cli.ResultadoCliProcesso r)
+    private void AplicarResultado(ResultadoCliProcesso r)
     {
         LinhasCupom.Clear();
         foreach (var l in r.LinhasCupom) LinhasCupom.Add(l);

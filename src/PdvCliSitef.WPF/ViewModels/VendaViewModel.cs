@@ -95,12 +95,12 @@ public partial class VendaViewModel : ObservableObject
         var parcelasArg = CreditoSelecionado ? Parcelas : 1;
         var args = new List<string> { "venda", "--valor", ValorCentavos.ToString(), "--tipo", TipoPagamento, "--parcelas", parcelasArg.ToString() };
         var progress = new Progress<string>(msg => MensagemOperador = msg);
-        var (stdout, resultado) = await _cli.ExecutarAsync(args, progress, ct);
+        var (_, resultado) = await _cli.ExecutarAsync(args, progress, ct);
         
         AplicarResultado(resultado, valorTransacionado);
     }
 
-    private void AplicarResultado(Cli.ResultadoCliProcesso r, long valorTransacionado)
+    private void AplicarResultado(ResultadoCliProcesso r, long valorTransacionado)
     {
         Cupom.Clear();
         foreach (var l in r.LinhasCupom) Cupom.Add(l);
