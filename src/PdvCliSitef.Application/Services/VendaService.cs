@@ -103,7 +103,7 @@ public sealed class VendaService : IVendaService
         }
 
         // Installments outside 1..18 are pulled into range, so 0 becomes 1 and 24 becomes 18. Only
-        // Credito with more than one installment switches type: Credito with 3 is sent as
+        // CreditoVista with more than one installment switches type: CreditoVista with 3 is sent as
         // CreditoParceladoEstabelecimento, while any other type with 3 keeps its type.
         int numeroParcelas = Math.Clamp(solicitacao.NumeroParcelas, 1, 18);
         TipoPagamento tipoPagamento = solicitacao.TipoPagamento == TipoPagamento.CreditoVista && numeroParcelas > 1

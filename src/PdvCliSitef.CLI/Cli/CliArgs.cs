@@ -85,9 +85,9 @@ public sealed record CliArgs
     /// </summary>
     public long                  ValorCentavos     { get; init; }
     /// <summary>
-    /// Only venda and cancelamento fill this. Venda turns Credito into CreditoParcelado when more
-    /// than one installment is asked for; cancelamento never does. Every other command leaves the
-    /// enum's default value.
+    /// Only venda and cancelamento fill this. Venda turns CreditoVista into
+    /// CreditoParceladoEstabelecimento when more than one installment is asked for; cancelamento
+    /// never does. Every other command leaves the enum's default value.
     /// </summary>
     public TipoPagamento         TipoPagamento     { get; init; }
     /// <summary>
@@ -343,8 +343,8 @@ public sealed record CliArgs
         if (tipo == TipoPagamento.DebitoVista && numeroParcelas != 1)
             return Erro("--parcelas so pode ser usado com --tipo credito.");
 
-        // Example: --tipo credito --parcelas 3 gives CreditoParcelado with NumeroParcelas 3, while
-        // --tipo credito alone stays Credito with 1.
+        // Example: --tipo credito --parcelas 3 gives CreditoParceladoEstabelecimento with
+        // NumeroParcelas 3, while --tipo credito alone stays CreditoVista with 1.
         if (tipo == TipoPagamento.CreditoVista && numeroParcelas > 1)
             tipo = TipoPagamento.CreditoParceladoEstabelecimento;
 
@@ -563,7 +563,7 @@ public sealed record CliArgs
     private static (CliArgs?, string?) ParseCancelamento(IReadOnlyList<string> rawArgs)
     {
         // Unlike venda, cancelamento accepts --tipo but not --parcelas, so a credit cancellation
-        // is always plain Credito, never CreditoParcelado.
+        // is always plain CreditoVista, never CreditoParceladoEstabelecimento.
         long   valor    = 0;
         string? nsu     = null;
         string? output  = null;
@@ -811,8 +811,8 @@ public sealed record CliArgs
 
     /// <summary>
     /// Lowercases with the invariant culture, so "CRÉDITO" becomes "crédito" and matches. The out
-    /// value falls back to Debito for every non-credit input, including invalid ones, so callers
-    /// must honour the return value. Venda and cancelamento both return an error on false before
+    /// value falls back to DebitoVista for every non-credit input, including invalid ones, so
+    /// callers must honour the return value. Venda and cancelamento both return an error on false before
     /// using the out value.
     /// </summary>
     private static bool TryParseTipoPagamento(string valor, out TipoPagamento tipoPagamento)
@@ -823,7 +823,7 @@ public sealed record CliArgs
             : TipoPagamento.DebitoVista;
 
         // Returns true only for the four accepted spellings. This is what separates a real
-        // "debito" from the Debito fallback.
+        // "debito" from the DebitoVista fallback.
         return normalizado is "debito" or "débito" or "credito" or "crédito";
     }
 
