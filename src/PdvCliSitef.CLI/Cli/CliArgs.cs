@@ -812,8 +812,8 @@ public sealed record CliArgs
     /// <summary>
     /// Lowercases with the invariant culture, so "CRÉDITO" becomes "crédito" and matches. The out
     /// value falls back to DebitoVista for every non-credit input, including invalid ones, so
-    /// callers must honour the return value. Venda and cancelamento both return an error on false before
-    /// using the out value.
+    /// callers must honour the return value. Venda and cancelamento both return an error on false
+    /// before using the out value.
     /// </summary>
     private static bool TryParseTipoPagamento(string valor, out TipoPagamento tipoPagamento)
     {
